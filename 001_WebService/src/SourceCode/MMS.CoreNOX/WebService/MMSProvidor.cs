@@ -1,0 +1,8 @@
+namespace MMS
+{
+	public enum MmsLicenseType
+	{
+		MmsConnect,
+		MmsServer
+	}
+}
