@@ -85,6 +85,11 @@ partial class WeldetroSPFInterface
             workflows = new List<SPFWorkflow>();
         }
 
+        if (workflowManager == null)
+        {
+            workflowManager = new MMSWorkflowManager(SpfAdapter.SPFSession);
+        }
+
         return true;
     }
 
@@ -417,6 +422,9 @@ partial class WeldetroSPFInterface
             
             if (!prod.revision.ToUpper().Equals(doc.ProductRevision.ToUpper()) && prod.productId.ToUpper().Equals(doc.ProductID.ToUpper()))
             {
+                SPFProduct d = new SPFProduct();
+                d.attachedInspectionPlans = new List<SPFInspectionPlan>();
+                d.cadFiles = new List<SPFCadFile>();
                 foreach (StructuredObject ss in s.Children)
                 {
                                                                                                
@@ -429,10 +437,6 @@ partial class WeldetroSPFInterface
                         }
                     }
                     
-                    SPFProduct d = new SPFProduct();
-                    d.attachedInspectionPlans = new List<SPFInspectionPlan>();
-                    d.cadFiles = new List<SPFCadFile>();
-
                     if (ss.IObject.ClassDefinitionUID.Equals("SPFDesignDocVersion"))
                     {
                         d.name = ss.IObject.Name;

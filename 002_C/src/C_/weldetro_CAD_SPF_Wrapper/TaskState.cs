@@ -1,0 +1,6 @@
+/// <summary>
+/// the native state of a task, pointed to by SPFTask.state
+/// </summary>
+internal struct TaskState
+{
+}
