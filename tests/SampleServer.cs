@@ -28,6 +28,23 @@ public abstract class SampleServer
         Assert.True(Wrapper.init());
     }
 
+    /// <summary>What the host example prints for a command.</summary>
+    protected string Host(params string[] command)
+    {
+        TextWriter console = Console.Out;
+        StringWriter output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            Program.Run(Wrapper, command);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
+
     /// <summary>An object as the server's data file now holds it.</summary>
     protected static IObject Stored(string uid)
     {

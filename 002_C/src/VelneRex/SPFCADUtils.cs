@@ -321,7 +321,7 @@ internal class SPFCADUtils
         try
         {
             file.IObject.SPFSession.IgnoreConfig = true;
-            lstrFilePath = file.Download(lstrFolderForFile);
+            lstrRetVal = lstrFilePath = file.Download(lstrFolderForFile);
             file.IObject.SPFSession.IgnoreConfig = false;
         }
         catch (System.Exception lexpException)
