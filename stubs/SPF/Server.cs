@@ -352,17 +352,22 @@ namespace SPF.Server.Common
             return Sorted(End2s(master, "SPFDocumentRevisions")).LastOrDefault(r => Value(r, "ISPFDocumentRevision", "SPFRevState") != "e1SUPERSEDED");
         }
 
+        /// <summary>The product's id or revision, from its current revision; "" where it has none.</summary>
+        string Product(IObject master, string property)
+        {
+            IObject revision = CurrentRevision(master);
+            return revision == null ? "" : Value(revision, "IMMSExternalProductRevision", property);
+        }
+
         IObject Master(string productID)
         {
             return objects.Values.Where(o => o.ClassDefinitionUID == "SPFDesignDocMaster")
-                .FirstOrDefault(m => CurrentRevision(m) != null && string.Equals(Value(CurrentRevision(m), "IMMSExternalProductRevision", "MMSProductID"), productID, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(m => string.Equals(Product(m, "MMSProductID"), productID, StringComparison.OrdinalIgnoreCase));
         }
 
         XmlElement ProductElement(XmlDocument doc, IObject master)
         {
-            IObject revision = CurrentRevision(master);
-            return Element(doc, "Product", "ID", revision == null ? "" : Value(revision, "IMMSExternalProductRevision", "MMSProductID"),
-                "Name", master.Name, "Revision", revision == null ? "" : Value(revision, "IMMSExternalProductRevision", "MMSProductRevision"),
+            return Element(doc, "Product", "ID", Product(master, "MMSProductID"), "Name", master.Name, "Revision", Product(master, "MMSProductRevision"),
                 "UID", master.UID, "CreatedBy", master.CreationUser, "CreatedDate", master.CreationDate.ToString("s"));
         }
 

@@ -56,7 +56,6 @@ internal class SPFMMSAdapter
 
     private readonly Dictionary<string, ProductsFormSession> formSessions = new Dictionary<string, ProductsFormSession>();
 
-    public readonly string ClientName;
     public MMSLoginUser LoginUser;
 
     /// <summary>
@@ -64,7 +63,6 @@ internal class SPFMMSAdapter
     /// </summary>
     public SPFMMSAdapter(string clientName)
     {
-        ClientName = clientName;
         MMSSettings settings = new MMSSettings();
         LoginUser = new MMSLoginUser(new SPFSession(settings.GetMMSSettingsPath(".//SPFServer"), settings.GetMMSSettingsKey(".//SPFUser")));
     }
