@@ -326,14 +326,14 @@ namespace SPF.Server.Common
             return doc;
         }
 
-        IEnumerable<IObject> End2s(IObject obj, string relDefUID)
+        static IEnumerable<IObject> End2s(IObject obj, string relDefUID)
         {
-            return Rels(r => r.DefUID == relDefUID && r.UID1 == obj.UID).Select(r => Find(r.UID2)).Where(o => o != null);
+            return obj.GetEnd1Relationships().GetRels(relDefUID).GetEnd2s().Items;
         }
 
-        IEnumerable<IObject> End1s(IObject obj, string relDefUID)
+        static IEnumerable<IObject> End1s(IObject obj, string relDefUID)
         {
-            return Rels(r => r.DefUID == relDefUID && r.UID2 == obj.UID).Select(r => Find(r.UID1)).Where(o => o != null);
+            return obj.GetEnd2Relationships().GetRels(relDefUID).GetEnd1s().Items;
         }
 
         static IEnumerable<IObject> Sorted(IEnumerable<IObject> objs)
