@@ -50,13 +50,17 @@ public class HelperTests : SampleServer
     {
         string plan = LocalFile("Seams.ip", "PLAN seams\n");
         Assert.Contains("MMSInspectionPlan Seams revision B version 01 on Bracket B, 1 files: committed True", Host("attach", "plan", "Bracket", "Seams", plan));
-        Assert.Contains("version 02 on Bracket B", Host("attach", "plan", "Bracket", "Seams", plan));
-        Assert.Contains("MMSProgram Weld revision A version 01 on Plate A", Host("attach", "program", "Plate", "Weld", LocalFile("Weld.PRG", "PROGRAM\n")));
+        foreach (string version in new[] { "02", "03", "04" })
+            Assert.Contains("version " + version + " on Bracket B", Host("attach", "plan", "Bracket", "Seams", plan));
+        Assert.Contains("MMSProgram Weld revision A version 01 on Plate A", Host("attach", "program", "Plate", "Weld", LocalFile("Weld.PRG", "PROGRAM\n"), LocalFile("Weld.CAD", "CAD model\n")));
 
         SPFProduct bracket = Wrapper.getSingleProduct("Bracket", "");
         Wrapper.FillpartLists(ref bracket);
-        Assert.Equal(new[] { "Bracket plan 01", "Seams 01", "Seams 02" }, bracket.revisions[1].attachedInspectionPlans.Select(p => p.name + " " + p.revision));
+        Assert.Equal(new[] { "Bracket plan 01", "Seams 01", "Seams 02", "Seams 03", "Seams 04" }, bracket.revisions[1].attachedInspectionPlans.Select(p => p.name + " " + p.revision));
         Assert.Equal("Seams.ip", bracket.revisions[1].attachedInspectionPlans[2].fileName);
+        SPFProduct plate = Wrapper.getSingleProduct("Plate", "");
+        Wrapper.FillpartLists(ref plate);
+        Assert.Equal(new[] { "Weld.CAD", "Plate.stp" }, plate.cadFiles.Select(f => f.getProperty(0)));
     }
 
     [Fact]
@@ -90,6 +94,7 @@ public class HelperTests : SampleServer
         ISPFFile notInVault = (ISPFFile)new IObject(Session, "MMSFile").Interfaces["ISPFFile"];
         notInVault.SPFLocalFileName = "missing.stp";
         Assert.Equal("", new SPFCADUtils().DownloadFile(notInVault, folder));
+        Assert.False(Session.IgnoreConfig);
 
         string copy = Path.Combine(folder, "copy.PRG");
         Host("url", new System.Uri(Path.Combine(folder, "C", "Bracket.PRG")).AbsoluteUri, copy);

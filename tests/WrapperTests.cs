@@ -85,6 +85,7 @@ public class WrapperTests : SampleServer
         SPFProduct frame = Wrapper.getSingleProduct("Frame", "");
         Assert.Contains("Name=\"Plate\"", Wrapper.loadAssemblyForProduct(frame));
         Assert.Equal(new[] { "Bracket", "Plate" }, frame.assemblies.Select(p => p.name));
+        Assert.Equal(new[] { "Frame" }, Wrapper.products.Select(p => p.name));
         Assert.True(frame.inherits("Plate", SEARCHBY.PRODUCTNAME));
         Assert.True(frame.inherits(BracketID, SEARCHBY.PRODUCTID));
         Assert.False(frame.assemblies[1].inherits("Bracket", SEARCHBY.PRODUCTNAME));
@@ -98,6 +99,7 @@ public class WrapperTests : SampleServer
         SPFProduct bracket = Wrapper.getSingleProduct("Bracket", "");
         Wrapper.FillpartLists(ref bracket);
         Assert.Equal(new[] { "Bracket.stp" }, bracket.cadFiles.Select(f => f.getProperty(0)));
+        Assert.Equal("OWF_Bracket_C", bracket.cadFiles[0].wfIObject.UID);
         Assert.Equal(new[] { "A", "B" }, bracket.revisions.Select((r, i) => bracket.getPropertyFromRevision(i, 1)));
         SPFInspectionPlan plan = bracket.revisions[1].attachedInspectionPlans.Single();
         Assert.Equal(new[] { "Bracket plan", "01", "anna", "Bracket.ip" }, new[] { 0, 1, 2, 4 }.Select(plan.getProperty));
@@ -118,14 +120,13 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J11_SavesTheConvertedCadFileAndThePartProgramOnTheProductsVersion()
+    public void J11_SavesTheModelExportOrElseTheConvertedCadFileWithThePartProgramOnTheProductsVersion()
     {
         string session;
         using (Pick("Bracket"))
             session = Wrapper.DisplayProductsForPlan();
         string imported = Wrapper.SpfAdapter.GetCADFileToImport(session);
         Assert.Equal("STEP bracket model, Bracket rev C\n", File.ReadAllText(imported));
-        File.WriteAllText(Path.ChangeExtension(imported, ".XML"), "<Model />");
         File.WriteAllText(Path.ChangeExtension(imported, ".PRG"), "PROGRAM\n");
 
         Wrapper.handleCADSave(session);
@@ -134,6 +135,12 @@ public class WrapperTests : SampleServer
         Assert.Equal(2, files.Count(f => f.Name == "Bracket.PRG"));
         string vaulted = Path.Combine(Folder, "General", files.Single(f => f.Name == "Bracket.CAD").UID);
         Assert.StartsWith("CAD converted from Bracket.stp", File.ReadAllText(vaulted));
+
+        File.WriteAllText(Path.ChangeExtension(imported, ".XML"), "<Model />");
+        Wrapper.handleCADSave(session);
+        files = StoredFiles("V_Bracket_C");
+        Assert.Single(files, f => f.Name == "Bracket.CAD");
+        Assert.Equal("<Model />", File.ReadAllText(Path.Combine(Folder, "General", files.Single(f => f.Name == "Bracket.XML").UID)));
         Assert.Throws<ArgumentException>(() => Wrapper.handleCADSave("unknown"));
     }
 

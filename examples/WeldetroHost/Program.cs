@@ -128,12 +128,13 @@ static class Program
                 Console.WriteLine(wrapper.ProductsFormAction(Arg(args, 1)));
                 break;
             case "savecad":
-                // the CAD program's own work on the imported model: its model export and its part program beside it
+                // the CAD program's own work on the imported model: its part program beside it, and its model export when asked
                 string imported = wrapper.SpfAdapter.GetCADFileToImport(args[1]);
-                File.WriteAllText(Path.ChangeExtension(imported, ".XML"), "<Model Source=\"" + Path.GetFileName(imported) + "\" />");
+                if (Arg(args, 2) == "export")
+                    File.WriteAllText(Path.ChangeExtension(imported, ".XML"), "<Model Source=\"" + Path.GetFileName(imported) + "\" />");
                 File.WriteAllText(Path.ChangeExtension(imported, ".PRG"), "PROGRAM " + Path.GetFileNameWithoutExtension(imported) + "\nWELD\nEND\n");
                 wrapper.handleCADSave(args[1]);
-                Console.WriteLine("saved " + Path.GetFileNameWithoutExtension(imported) + ".CAD and .PRG");
+                Console.WriteLine("saved " + Path.GetFileNameWithoutExtension(imported) + (File.Exists(Path.ChangeExtension(imported, ".XML")) ? ".XML" : ".CAD") + " and .PRG");
                 break;
             case "convert":
                 wrapper.cADConversion();

@@ -212,6 +212,11 @@ internal static class Module1
                 int lastVersion = 2;
                 pobjVersionResult.Interfaces[versionsInterface].Properties[lastVersionProperty].SetValue(lastVersion.ToString("D2"));
             }
+            else
+            {
+                int lastVersion = pobjVersionResult.Interfaces[versionsInterface].Properties[lastVersionProperty].ToInteger() + 1;
+                pobjVersionResult.Interfaces[versionsInterface].Properties[lastVersionProperty].SetValue(lastVersion.ToString("D2"));
+            }
             pobjContainer.CreateRel(relDef, pobjVersionResult, pobjNewAttachedObject);
         }
         return pobjContainer;

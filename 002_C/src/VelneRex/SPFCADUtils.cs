@@ -326,6 +326,7 @@ internal class SPFCADUtils
         }
         catch (System.Exception lexpException)
         {
+            file.IObject.SPFSession.IgnoreConfig = false;
             lstrRetVal = "";
         }
         

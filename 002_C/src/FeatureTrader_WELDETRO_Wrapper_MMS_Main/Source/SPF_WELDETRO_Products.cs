@@ -33,7 +33,7 @@ partial class WeldetroSPFInterface
     }
 
     /// <summary>
-    /// the product's assembly lines: the products nested in its own element of the answer
+    /// the product's assembly lines: the products nested in its own element of the answer; products keeps none of them
     /// </summary>
     private void PopulateAssemblyLine(SPFProduct prod, XmlDocument doc)
     {
@@ -42,7 +42,9 @@ partial class WeldetroSPFInterface
         {
             return;
         }
+        int kept = products == null ? 0 : products.Count;
         SPFProduct assembly = createOneProd(line);
+        products.RemoveRange(kept, products.Count - kept);
         prod.assemblies = assembly.assemblies;
         prod.childrenDoc = assembly.childrenDoc;
     }

@@ -152,7 +152,7 @@ partial class WeldetroSPFInterface
         }
 
         string mstrCADConversionFile = mstrCadXFile;
-        if (File.Exists(mstrCadXFile))
+        if (!File.Exists(mstrCadXFile))
         {
             mstrCADConversionFile = "";
             conversion = new CADConversion();
@@ -418,6 +418,7 @@ partial class WeldetroSPFInterface
         foreach (StructuredObject s in rev)
         {
             SPFComplexDocument doc = new SPFComplexDocument(s);
+            wkf = null;
             
             
             if (!prod.revision.ToUpper().Equals(doc.ProductRevision.ToUpper()) && prod.productId.ToUpper().Equals(doc.ProductID.ToUpper()))
@@ -489,6 +490,7 @@ partial class WeldetroSPFInterface
             if( prod.revision.ToUpper().Equals(doc.ProductRevision.ToUpper()) && prod.productId.ToUpper().Equals(doc.ProductID.ToUpper()))
             {
                 prod.UID = ((InterfaceBase)doc.DocumentRevision).IObject.UID;
+                prod.cadFiles = new List<SPFCadFile>();
                 foreach (StructuredObject s1 in s.Children)
                 {
                     prod.self = s1.IObject;
@@ -496,7 +498,6 @@ partial class WeldetroSPFInterface
                     {
                         wkf = workflowManager.GetActiveWorkflow(s1.IObject);                        
                     }
-                    prod.cadFiles = new List<SPFCadFile>();
                     foreach (StructuredObject f in s1.Children)
                     {
                         if (f.IObject.Interfaces.Contains("IMMSCADFile"))
