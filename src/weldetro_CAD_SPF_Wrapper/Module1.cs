@@ -1,11 +1,9 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using SPF.Client.Schema;
 using SPF.Client.Schema.Collection;
 using SPF.Client.Schema.Interface;
-using SPF.Client.Schema.Model;
 
 internal static class Module1
 {
@@ -87,12 +85,12 @@ internal static class Module1
         string assigned = string.Empty;
         if (wfStep != null)
         {
-            IObjectEnumerator recipients = ((InterfaceBase)wfStep).IObject.GetEnd1Relationships().GetRels("SPFWorkflowStepStepRecipient", ExpandRelationSource.Server).GetEnd2s().GetEnumerator();
-            while (((IEnumerator)recipients).MoveNext())
+            IObjectEnumerator recipients = wfStep.IObject.GetEnd1Relationships().GetRels("SPFWorkflowStepStepRecipient", ExpandRelationSource.Server).GetEnd2s().GetEnumerator();
+            while (recipients.MoveNext())
             {
                 IObject recipient = recipients.Value;
                 IObjectEnumerator users = recipient.GetEnd1Relationships().GetRels("SPFRecipientUser").GetEnd2s().GetEnumerator();
-                while (((IEnumerator)users).MoveNext())
+                while (users.MoveNext())
                 {
                     if (string.IsNullOrEmpty(assigned))
                         assigned = users.Value.Name;
@@ -102,7 +100,7 @@ internal static class Module1
                 if (string.IsNullOrEmpty(assigned))
                 {
                     IObjectEnumerator roles = recipient.GetEnd1Relationships().GetRels("SPFRecipientRole").GetEnd2s().GetEnumerator();
-                    while (((IEnumerator)roles).MoveNext())
+                    while (roles.MoveNext())
                     {
                         if (string.IsNullOrEmpty(assigned))
                             assigned = roles.Value.Name;
@@ -142,7 +140,7 @@ internal static class Module1
             if (groupAssign == "e1OneUserPerRole")
             {
                 IObjectEnumerator participants = pobjWFStep.GetEnd1Relationships().GetRels("EDG_SPFWFStepParticipant").GetEnd2s().GetEnumerator();
-                while (((IEnumerator)participants).MoveNext())
+                while (participants.MoveNext())
                 {
                     if (participants.Value.ClassDefinitionUID == "SPFRole")
                         return true;
@@ -270,17 +268,17 @@ internal static class Module1
     internal static IObject AttachPartFile(MMSLoginUser pobjLoginUser, ContainerObjectDictionary pobjContainer, IObject pobjAttached, FileInfo pobjFileInfo)
     {
         SPFCADUtils cadUtils = new SPFCADUtils();
-        ((ObjectDictionary)pobjContainer).Add(pobjAttached);
+        pobjContainer.Add(pobjAttached);
         FileCreationResult creation = cadUtils.CreateFileObject(pobjLoginUser.SPFSession, "MMSFile", pobjFileInfo);
-        ((ObjectDictionary)pobjContainer).Add(creation.File);
-        ((ObjectDictionary)pobjContainer).Add(((InterfaceBase)creation.RelFileFileType).IObject);
+        pobjContainer.Add(creation.File);
+        pobjContainer.Add(creation.RelFileFileType.IObject);
         IObject vault = pobjLoginUser.GetVaultGeneral();
         ISPFFile file = (ISPFFile)creation.File.Interfaces["ISPFFile"];
         file.UploadToLocalFileService(vault);
-        IRel compositionRel = Utilities.CreateRel(pobjLoginUser.SPFSession, "SPFFileComposition", ((InterfaceBase)file).IObject, pobjAttached);
-        ((ObjectDictionary)pobjContainer).Add(((InterfaceBase)compositionRel).IObject);
-        IRel vaultRel = Utilities.CreateRel(pobjLoginUser.SPFSession, "SPFFileVault", ((InterfaceBase)file).IObject, vault);
-        ((ObjectDictionary)pobjContainer).Add(((InterfaceBase)vaultRel).IObject);
+        IRel compositionRel = Utilities.CreateRel(pobjLoginUser.SPFSession, "SPFFileComposition", file.IObject, pobjAttached);
+        pobjContainer.Add(compositionRel.IObject);
+        IRel vaultRel = Utilities.CreateRel(pobjLoginUser.SPFSession, "SPFFileVault", file.IObject, vault);
+        pobjContainer.Add(vaultRel.IObject);
         return creation.File;
     }
 
@@ -339,7 +337,7 @@ internal static class Module1
         IObjectDictionary revisions = pobjPartMaster.GetDocumentRevisions();
         revisions.Sort();
         IObjectEnumerator enumerator = revisions.GetEnumerator();
-        while (((IEnumerator)enumerator).MoveNext())
+        while (enumerator.MoveNext())
         {
             ISPFDocumentRevision revision = (ISPFDocumentRevision)enumerator.Value.Interfaces["ISPFDocumentRevision"];
             if (revision.SPFRevState != "e1SUPERSEDED" && revision.SPFRevState != "Superseded")

@@ -198,7 +198,7 @@ internal class SPFCADUtils
 
     public void ConvertAssembly(WeldetroSPFInterface handle, StructuredObject pobjStructuredObject, CADAssembly pobjCADAssembly)
     {
-        pobjCADAssembly.CADPart = (CADPart)ConvertStructuredObjectToPart(handle, pobjStructuredObject);
+        pobjCADAssembly.CADPart = ConvertStructuredObjectToPart(handle, pobjStructuredObject);
         pobjCADAssembly.CADPart.Assembly = pobjCADAssembly;
 
         if (pobjStructuredObject.Children.Count > 0)
@@ -259,7 +259,7 @@ internal class SPFCADUtils
                 SPF.Client.Schema.Model.StructuredObject cadFile = null;
                 foreach (SPF.Client.Schema.Model.StructuredObject cad in structuredObjects)
                 {
-                    cadFile = (SPF.Client.Schema.Model.StructuredObject)cad;
+                    cadFile = cad;
                     if (cadFile != null)
                         break;
                 }

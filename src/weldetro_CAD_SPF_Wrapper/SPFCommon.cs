@@ -64,8 +64,8 @@ internal class SPFTask {
     }
 
     public System.Collections.Generic.List<SPF.Client.Schema.Interface.IObject> CheckListItems() {
-        if (((SPF.Client.Schema.Model.InterfaceBase)SPFWFStep).IObject.Interfaces.Contains("ISPFObjectWorkflowStep")) {
-            SPF.Client.Schema.Interface.ISPFObjectWorkflowStep workflowStep = (SPF.Client.Schema.Interface.ISPFObjectWorkflowStep)(object)((SPF.Client.Schema.Model.InterfaceBase)SPFWFStep).IObject.Interfaces["ISPFObjectWorkflowStep"];
+        if (SPFWFStep.IObject.Interfaces.Contains("ISPFObjectWorkflowStep")) {
+            SPF.Client.Schema.Interface.ISPFObjectWorkflowStep workflowStep = (SPF.Client.Schema.Interface.ISPFObjectWorkflowStep)SPFWFStep.IObject.Interfaces["ISPFObjectWorkflowStep"];
             if (workflowStep.CheckListItems.Count > 0) {
                 internalSteps = new System.Collections.Generic.List<SPFTaskStep>();
                 int stepIndex = 0;
@@ -80,8 +80,8 @@ internal class SPFTask {
     }
 
     public void checkUploadRequired() {
-        if (((SPF.Client.Schema.Model.InterfaceBase)SPFWFStep).IObject.Interfaces.Contains("ISPFObjectWorkflowStep")) {
-            SPF.Client.Schema.Interface.ISPFObjectWorkflowStep workflowStep = (SPF.Client.Schema.Interface.ISPFObjectWorkflowStep)(object)((SPF.Client.Schema.Model.InterfaceBase)SPFWFStep).IObject.Interfaces["ISPFObjectWorkflowStep"];
+        if (SPFWFStep.IObject.Interfaces.Contains("ISPFObjectWorkflowStep")) {
+            SPF.Client.Schema.Interface.ISPFObjectWorkflowStep workflowStep = (SPF.Client.Schema.Interface.ISPFObjectWorkflowStep)SPFWFStep.IObject.Interfaces["ISPFObjectWorkflowStep"];
             if (internalSteps == null && workflowStep.CheckListItems.Count > 0) {
                 internalSteps = new System.Collections.Generic.List<SPFTaskStep>();
             }

@@ -13,23 +13,23 @@ internal class SPFCadFile {
 
     public SPFCadFile(SPF.Client.Schema.Interface.ISPFFile file, SPF.Client.Schema.Interface.IObject wfObj, SPF.Client.Schema.Model.StructuredObject structObj) : this() {
         this.name = file.SPFLocalFileName;
-        this.creationUser = ((SPF.Client.Schema.Model.InterfaceBase)file).IObject.CreationUser;
-        this.creationDate = ((SPF.Client.Schema.Model.InterfaceBase)file).IObject.CreationDate.ToString();
+        this.creationUser = file.IObject.CreationUser;
+        this.creationDate = file.IObject.CreationDate.ToString();
         this.wfIObject = wfObj;
         this.structObj = structObj;
     }
 
     public SPFCadFile(SPF.Client.Schema.Interface.ISPFFile file, SPF.Client.Schema.Interface.IObject wfObj) : this() {
         this.name = file.SPFLocalFileName;
-        this.creationUser = ((SPF.Client.Schema.Model.InterfaceBase)file).IObject.CreationUser;
-        this.creationDate = ((SPF.Client.Schema.Model.InterfaceBase)file).IObject.CreationDate.ToString();
+        this.creationUser = file.IObject.CreationUser;
+        this.creationDate = file.IObject.CreationDate.ToString();
         this.wfIObject = wfObj;
     }
 
     public SPFCadFile(SPF.Client.Schema.Interface.ISPFFile file) : this() {
         this.name = file.SPFLocalFileName;
-        this.creationUser = ((SPF.Client.Schema.Model.InterfaceBase)file).IObject.CreationUser;
-        this.creationDate = ((SPF.Client.Schema.Model.InterfaceBase)file).IObject.CreationDate.ToString();
+        this.creationUser = file.IObject.CreationUser;
+        this.creationDate = file.IObject.CreationDate.ToString();
     }
 
     public SPFCadFile() {

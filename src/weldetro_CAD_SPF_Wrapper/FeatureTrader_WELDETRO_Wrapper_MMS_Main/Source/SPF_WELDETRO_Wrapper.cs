@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -104,7 +103,7 @@ partial class WeldetroSPFInterface
         else
         {
             IObjectEnumerator e = SpfAdapter.LoginUser.AccessibleFactories.GetEnumerator();
-            while (((IEnumerator)e).MoveNext())
+            while (e.MoveNext())
             {
                 MMSFactory tmpFac = new MMSFactory(e.Value);
                 factories.Add(tmpFac);
@@ -374,7 +373,7 @@ partial class WeldetroSPFInterface
         }
 
         IObjectEnumerator o = SpfAdapter.LoginUser.AccessibleFactories.GetEnumerator();
-        while (((IEnumerator)o).MoveNext())
+        while (o.MoveNext())
         {
             request.AddQueryElement("PlantUID", o.Value.UID);
         }
@@ -444,7 +443,7 @@ partial class WeldetroSPFInterface
                         d.productId = doc.ProductID;
                         d.self = ss.IObject;
                         d.revision = doc.ProductRevision;
-                        d.UID = ((InterfaceBase)doc.DocumentRevision).IObject.UID;
+                        d.UID = doc.DocumentRevision.IObject.UID;
                         wkf = workflowManager.GetActiveWorkflow(ss.IObject);
                         if (wkf != null)
                         {
@@ -489,7 +488,7 @@ partial class WeldetroSPFInterface
             
             if( prod.revision.ToUpper().Equals(doc.ProductRevision.ToUpper()) && prod.productId.ToUpper().Equals(doc.ProductID.ToUpper()))
             {
-                prod.UID = ((InterfaceBase)doc.DocumentRevision).IObject.UID;
+                prod.UID = doc.DocumentRevision.IObject.UID;
                 prod.cadFiles = new List<SPFCadFile>();
                 foreach (StructuredObject s1 in s.Children)
                 {
@@ -547,7 +546,7 @@ partial class WeldetroSPFInterface
             request.AddQueryElement("ProductName", productName);
 
             IObjectEnumerator o = SpfAdapter.LoginUser.AccessibleFactories.GetEnumerator();
-            while (((IEnumerator)o).MoveNext())
+            while (o.MoveNext())
             {
                 request.AddQueryElement("PlantUID", o.Value.UID);
             }

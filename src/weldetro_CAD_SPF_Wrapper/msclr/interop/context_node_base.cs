@@ -53,7 +53,7 @@ internal class NativePointerHolder : context_node_base, IDisposable
 
 	private unsafe void Cleanup()
 	{
-		NativeMethods.Free((void*)_ptr);
+		NativeMethods.Free(_ptr);
 	}
 
 	protected virtual void Dispose(bool disposing)
