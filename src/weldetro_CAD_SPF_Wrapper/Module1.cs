@@ -30,7 +30,7 @@ internal static class Module1
     {
         if (!parentPart.Interfaces.Contains("IMMSAssembly"))
         {
-            object addedInterface = parentPart.Interfaces["IMMSAssembly", true];
+            _ = parentPart.Interfaces["IMMSAssembly", true];
             return true;
         }
         return false;
@@ -95,7 +95,7 @@ internal static class Module1
                     if (string.IsNullOrEmpty(assigned))
                         assigned = users.Value.Name;
                     else
-                        assigned = string.Concat(string.Concat(assigned, ","), users.Value.Name);
+                        assigned = assigned + "," + users.Value.Name;
                 }
                 if (string.IsNullOrEmpty(assigned))
                 {
@@ -105,7 +105,7 @@ internal static class Module1
                         if (string.IsNullOrEmpty(assigned))
                             assigned = roles.Value.Name;
                         else
-                            assigned = string.Concat(string.Concat(assigned, ","), roles.Value.Name);
+                            assigned = assigned + "," + roles.Value.Name;
                     }
                 }
             }
@@ -307,7 +307,7 @@ internal static class Module1
     {
         if (WFObjectResult != null && WFObject != null && !pobjResultObject.Interfaces.Contains("IMMSWFResultItem"))
         {
-            object addedInterface = pobjResultObject.Interfaces["IMMSWFResultItem", true];
+            _ = pobjResultObject.Interfaces["IMMSWFResultItem", true];
             pobjContainer.CreateRel("MMSWFResult", WFObject, pobjResultObject);
         }
         return pobjContainer;

@@ -97,8 +97,7 @@ internal class SPFCADUtils
 
         SPF.Client.Schema.Interface.IRel lobjRelReference = SPF.Client.Schema.Utilities.CreateRel(pobjSPFSession, "SPFFileFileType", lobjFile, lobjFileType.IObject);
 
-        var retVal = new FileCreationResult(lobjFile, lobjFileType, lobjRelReference);
-        return retVal;
+        return new FileCreationResult(lobjFile, lobjFileType, lobjRelReference);
     }
 
     public SPF.Client.Schema.Interface.ISPFFile createSPFFile(SPF.Client.Administration.SPFSession session, string pstrClassDefinitionUID, string pathName)
@@ -143,9 +142,8 @@ internal class SPFCADUtils
             mobjPartsContainer.Commit();
             return true;
         }
-        catch (Exception lexpException)
+        catch (Exception)
         {
-            string m = lexpException.Message;
             return false;
         }
     }
@@ -254,8 +252,6 @@ internal class SPFCADUtils
             CADAssembly retVal = null;
             if (structuredObjects.Count > 0)
             {
-                List<CADPart> partPool = new List<CADPart>();
-
                 SPF.Client.Schema.Model.StructuredObject cadFile = null;
                 foreach (SPF.Client.Schema.Model.StructuredObject cad in structuredObjects)
                 {
@@ -267,16 +263,15 @@ internal class SPFCADUtils
                 retVal = new CADAssembly();
                 ConvertAssembly(project, cadFile, retVal);
                 retVal.CADPart.IsTopLine = true;
-                retVal.AllParts = partPool;
+                retVal.AllParts = new List<CADPart>();
             }
 
             return retVal;
 
 
         }
-        catch (System.Exception pexcException)
+        catch (System.Exception)
         {
-            string m = pexcException.Message;
             return null;
         }
     }
@@ -316,12 +311,11 @@ internal class SPFCADUtils
     public string DownloadFile(SPF.Client.Schema.Interface.ISPFFile file, string lstrFolderForFile)
     {
         string lstrRetVal = "";
-        string lstrFilePath = null;
      
         try
         {
             file.IObject.SPFSession.IgnoreConfig = true;
-            lstrRetVal = lstrFilePath = file.Download(lstrFolderForFile);
+            lstrRetVal = file.Download(lstrFolderForFile);
             file.IObject.SPFSession.IgnoreConfig = false;
         }
         catch (System.Exception lexpException)

@@ -57,9 +57,8 @@ internal class SPFTask {
 
         bool hasUploadExtensions = (object)wf.Interfaces["ISPFWorkflowStepChkLstItem"].Properties["MMSWFChkLstItemFileUploadExts"] != null;
 
-        System.ValueType uploadRequired = hasUploadExtensions;
-        step.needsUpload = uploadRequired;
-        needsReport = uploadRequired;
+        step.needsUpload = hasUploadExtensions;
+        needsReport = hasUploadExtensions;
         return step;
     }
 

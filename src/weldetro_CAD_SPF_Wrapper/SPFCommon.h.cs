@@ -124,17 +124,8 @@ internal class SPFProduct {
             case 4: {
                     return productId;
                 }
-            case 5: {
-                    string retStr = string.Empty;
-                    string outerXml = pNode.OuterXml;
-                    string result;
-                    if (outerXml != null) {
-                        result = outerXml;
-                    } else {
-                        result = retStr;
-                    }
-                    return result;
-                }
+            case 5:
+                return pNode.OuterXml ?? string.Empty;
             case 6:
                 return childrenDoc;
             case 7:

@@ -61,9 +61,8 @@ partial class WeldetroSPFInterface
             tasks = new List<SPFTask>();
             workflows = new List<SPFWorkflow>();            
         }
-        catch (Exception e)
+        catch (Exception)
         {
-            string s = e.Message;
         }
     }
 
@@ -97,7 +96,6 @@ partial class WeldetroSPFInterface
         factories = new List<MMSFactory>();
         if (mmsasset != null)
         {
-            factories = new List<MMSFactory>();
             factories = mmsasset.Factories;
         }
         else
@@ -120,7 +118,6 @@ partial class WeldetroSPFInterface
 
         if (factories.Count > factoryIndex)
         {
-            this.machines = new List<MMSMachine>();
             this.machines = this.mmsasset.Factories[factoryIndex].Machines;
         }
     }
@@ -380,9 +377,7 @@ partial class WeldetroSPFInterface
 
         request.Execute();
 
-        string xpath1 = ".//Product";
-
-        XmlNodeList prodList = request.Response.SelectNodes(xpath1);
+        XmlNodeList prodList = request.Response.SelectNodes(".//Product");
 
         if (prodList.Count > 0)
         {
@@ -552,10 +547,7 @@ partial class WeldetroSPFInterface
             }
 
             request.Execute();
-            string xpath1 =
-                                ".//Product";
-
-            XmlNodeList prodList = request.Response.SelectNodes(xpath1);
+            XmlNodeList prodList = request.Response.SelectNodes(".//Product");
 
             if (prodList.Count > 0)
             {
@@ -583,9 +575,8 @@ partial class WeldetroSPFInterface
                     return pr;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string sd = e.Message;
             }
 
         }

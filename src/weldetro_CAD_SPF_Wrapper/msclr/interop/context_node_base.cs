@@ -74,8 +74,7 @@ internal class HGlobalStringHolder : context_node_base, IDisposable
 
 	public unsafe HGlobalStringHolder(char** _to_object, string _from_object)
 	{
-		IntPtr ptr_ = Marshal.StringToHGlobalUni(_from_object);
-		_ip = ptr_;
+		_ip = Marshal.StringToHGlobalUni(_from_object);
 		*_to_object = (char*)_ip.ToPointer();
 	}
 
