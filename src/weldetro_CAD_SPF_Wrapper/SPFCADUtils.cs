@@ -194,9 +194,9 @@ internal class SPFCADUtils
         return false;
     }
 
-    public void ConvertAssembly(WeldetroSPFInterface handle, StructuredObject pobjStructuredObject, CADAssembly pobjCADAssembly)
+    public void ConvertAssembly(WeldetroSPFInterface project, StructuredObject pobjStructuredObject, CADAssembly pobjCADAssembly)
     {
-        pobjCADAssembly.CADPart = ConvertStructuredObjectToPart(handle, pobjStructuredObject);
+        pobjCADAssembly.CADPart = ConvertStructuredObjectToPart(project, pobjStructuredObject);
         pobjCADAssembly.CADPart.Assembly = pobjCADAssembly;
 
         if (pobjStructuredObject.Children.Count > 0)
@@ -215,7 +215,7 @@ internal class SPFCADUtils
                     {
                         pobjCADAssembly.SubComponents = new List<CADPart>();
                     }
-                    CADPart subPart = ConvertStructuredObjectToPart(handle, child);
+                    CADPart subPart = ConvertStructuredObjectToPart(project, child);
                     subPart.Parent = pobjCADAssembly.CADPart;
                     pobjCADAssembly.SubComponents.Add(subPart);
                 }
@@ -228,7 +228,7 @@ internal class SPFCADUtils
                     }
                     CADAssembly subAssembly = new CADAssembly();
                     pobjCADAssembly.SubAssemblies.Add(subAssembly);
-                    ConvertAssembly(handle, child, subAssembly);
+                    ConvertAssembly(project, child, subAssembly);
                     subAssembly.CADPart.Parent = pobjCADAssembly.CADPart;
                 }
             }
@@ -240,14 +240,14 @@ internal class SPFCADUtils
         try
         {
 
-            SPF.Client.Administration.ServerRequest loginRequest = project.SpfAdapter.SPFSession.CreateRequest("MMSGetAssemblyLine");
+            SPF.Client.Administration.ServerRequest assemblyLineRequest = project.SpfAdapter.SPFSession.CreateRequest("MMSGetAssemblyLine");
 
-            loginRequest.AddQueryElement("IncludeFiles", "True");
-            loginRequest.AddQueryElement("ProductId", productID);
+            assemblyLineRequest.AddQueryElement("IncludeFiles", "True");
+            assemblyLineRequest.AddQueryElement("ProductId", productID);
 
-            loginRequest.Execute();
+            assemblyLineRequest.Execute();
 
-            StructuredObjectCollection structuredObjects = project.SpfAdapter.SPFSession.InstantiateContainer(loginRequest.Response.GetElementsByTagName("Container")[0]).GetStructure();
+            StructuredObjectCollection structuredObjects = project.SpfAdapter.SPFSession.InstantiateContainer(assemblyLineRequest.Response.GetElementsByTagName("Container")[0]).GetStructure();
 
             CADAssembly retVal = null;
             if (structuredObjects.Count > 0)

@@ -124,7 +124,7 @@ internal class CADConversion
         return File.Exists(converted) ? converted : "";
     }
 
-    public string BroseCADFile()
+    public string BrowseCADFile()
     {
         using (OpenFileDialog dialog = new OpenFileDialog { Title = "CAD file to convert" })
         {

@@ -170,7 +170,7 @@ partial class WeldetroSPFInterface
         conversion = new CADConversion();
         if (!string.IsNullOrEmpty(conversion.CADConversionTool))
         {
-            inFilePath = conversion.BroseCADFile();
+            inFilePath = conversion.BrowseCADFile();
             if (!string.IsNullOrEmpty(inFilePath))
             {
                 conversion.ConvertCADFile(conversion.CADConversionTool, inFilePath);
@@ -246,11 +246,11 @@ partial class WeldetroSPFInterface
         return true;
     }
 
-    public bool StartException(string exceptionUID, string exceutionUID, string exceptionMsg)
+    public bool StartException(string exceptionUID, string executionUID, string exceptionMsg)
     {
         try
         {
-            mmsasset.StartExecuteException(exceptionUID, exceutionUID, exceptionMsg);
+            mmsasset.StartExecuteException(exceptionUID, executionUID, exceptionMsg);
         }
         catch (Exception e)
         {
@@ -391,9 +391,9 @@ partial class WeldetroSPFInterface
         ServerRequest request = new ServerRequest(SpfAdapter.LoginUser.SPFSession, "MMSGetAssemblyLines");
         request.AddQueryElement("ProductID", prod.productId);
         request.Execute();
-        XmlDocument dddoc = request.Response;
-        PopulateAssemblyLine(prod, dddoc);
-        return dddoc.InnerXml;
+        XmlDocument response = request.Response;
+        PopulateAssemblyLine(prod, response);
+        return response.InnerXml;
     }
 
     public StructuredObjectCollection getPartDetailList(SPFProduct prod)
