@@ -18,7 +18,7 @@ public class HelperTests : SampleServer
     }
 
     [Fact]
-    public void J12_TaskStepsOfAWorkflowStep()
+    public void TaskStepsOfAWorkflowStep()
     {
         Host("workflows");
         string steps = Host("steps", "STEP_Check");
@@ -46,7 +46,7 @@ public class HelperTests : SampleServer
     }
 
     [Fact]
-    public void J13_PlanAndProgramVersionsWithTheirFilesOnThePartRevision()
+    public void PlanAndProgramVersionsWithTheirFilesOnThePartRevision()
     {
         string plan = LocalFile("Seams.ip", "PLAN seams\n");
         Assert.Contains("MMSInspectionPlan Seams revision B version 01 on Bracket B, 1 files: committed True", Host("attach", "plan", "Bracket", "Seams", plan));
@@ -84,7 +84,7 @@ public class HelperTests : SampleServer
     }
 
     [Fact]
-    public void J14_DownloadsThePartsFiles()
+    public void DownloadsThePartsFiles()
     {
         string folder = Path.Combine(Folder, "downloads");
         string output = Host("download", "Bracket", folder);
@@ -102,7 +102,7 @@ public class HelperTests : SampleServer
     }
 
     [Fact]
-    public void J15_CadAssemblyTreeOfAProduct()
+    public void CadAssemblyTreeOfAProduct()
     {
         string tree = Host("cadtree", "6d1f3c2a-5b7e-4c9d-8a1f-0e2d3c4b5a61");
         Assert.Contains("top assembly Frame: Frame.stp", tree);
@@ -124,7 +124,7 @@ public class HelperTests : SampleServer
     }
 
     [Fact]
-    public void J16_LocalFilesCommittedAsFileObjectsInAPartsTransaction()
+    public void LocalFilesCommittedAsFileObjectsInAPartsTransaction()
     {
         string output = Host("files", "Plate", LocalFile("New.CAD", "CAD model\n"), LocalFile("New.xml", "<x/>"));
         Assert.Contains("settings: document state RESERVED, revision state e1WORKING, owning group Engineering; configuration Plant North", output);
@@ -140,7 +140,7 @@ public class HelperTests : SampleServer
     }
 
     [Fact]
-    public void J17_NativeStrings()
+    public void NativeStrings()
     {
         string output = Host("native", "Model.CAD");
         Assert.Contains("native copy: Model.CAD", output);

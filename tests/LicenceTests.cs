@@ -4,7 +4,7 @@ using Xunit;
 public class LicenceTests
 {
     [Fact]
-    public void J1_LicenceCheckoutIsRefusedByTheServer()
+    public void LicenceCheckoutIsRefusedByTheServer()
     {
         Assert.False(MmsClm.ClmCheckout(MmsLicenseType.MmsServer, "27000@localhost"));
         Assert.False(MmsClm.ClmCheckout(MmsLicenseType.MmsConnect, "27000@localhost"));
@@ -14,7 +14,7 @@ public class LicenceTests
     }
 
     [Fact]
-    public void J2_UserSeatIsRefusedAndUnknownSessionIsNotCheckedIn()
+    public void UserSeatIsRefusedAndUnknownSessionIsNotCheckedIn()
     {
         Assert.False(MmsClm.ClmUserCheckout("session-1"));
         Assert.False(MmsClm.ClmUserCheckin("session-1"));
@@ -22,7 +22,7 @@ public class LicenceTests
     }
 
     [Fact]
-    public void J3_FeatureNamesDecodeAndBoxingIsReversible()
+    public void FeatureNamesDecodeAndBoxingIsReversible()
     {
         var sst = new SSTCryptographer();
         Assert.Equal("MMSProgram", sst.SSTName);

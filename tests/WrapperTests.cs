@@ -11,7 +11,7 @@ public class WrapperTests : SampleServer
     const string BracketID = "9b8e7d6c-1a2b-4c3d-8e4f-5a6b7c8d9e02";
 
     [Fact]
-    public void J4_ConnectsAsTheUserOfTheSettingsAndLogsOut()
+    public void ConnectsAsTheUserOfTheSettingsAndLogsOut()
     {
         Assert.Equal("weldetro", Wrapper.getLoginUser().IObject.Name);
         Assert.True(Wrapper.logout());
@@ -19,7 +19,7 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J5_FactoriesOfTheUserAndMachinesAfterTheAssetLogin()
+    public void FactoriesOfTheUserAndMachinesAfterTheAssetLogin()
     {
         Wrapper.getFactories();
         Assert.Equal(new[] { "Plant North", "Plant South" }, Wrapper.factories.Select(f => f.IObject.Name));
@@ -33,7 +33,7 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J6_MachineStatesAreRecordedOnTheServer()
+    public void MachineStatesAreRecordedOnTheServer()
     {
         Assert.True(Wrapper.MMSAssetLoginFromClient("LOGIN-1", "PLT_North", "MCH_N1"));
         Assert.True(Wrapper.SetBusy("EXEC-1", "LOGIN-1", "Bracket.PRG"));
@@ -56,7 +56,7 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J6_StateCallsFailBeforeTheAssetLoginAndForUnknownRecords()
+    public void StateCallsFailBeforeTheAssetLoginAndForUnknownRecords()
     {
         Assert.False(Wrapper.SetBusy("EXEC-1", "LOGIN-1", "Bracket.PRG"));
         Assert.False(Wrapper.keepAlive());
@@ -67,7 +67,7 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J7_FindsAProductByNameAndByGuid()
+    public void FindsAProductByNameAndByGuid()
     {
         SPFProduct bracket = Wrapper.getSingleProduct("Bracket", "");
         Assert.Equal(new[] { "Bracket", "C", "weldetro", BracketID }, new[] { 0, 1, 2, 4 }.Select(bracket.getProperty));
@@ -80,7 +80,7 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J8_AssemblyLinesOfAProduct()
+    public void AssemblyLinesOfAProduct()
     {
         SPFProduct frame = Wrapper.getSingleProduct("Frame", "");
         Assert.Contains("Name=\"Plate\"", Wrapper.loadAssemblyForProduct(frame));
@@ -94,7 +94,7 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J9_RevisionsCadFilesAndPlansOfAProduct()
+    public void RevisionsCadFilesAndPlansOfAProduct()
     {
         SPFProduct bracket = Wrapper.getSingleProduct("Bracket", "");
         Wrapper.FillpartLists(ref bracket);
@@ -107,7 +107,7 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J10_ProductsFormReturnsASessionWithItsAction()
+    public void ProductsFormReturnsASessionWithItsAction()
     {
         using (Pick("Plate"))
         {
@@ -120,7 +120,7 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J11_SavesTheModelExportOrElseTheConvertedCadFileWithThePartProgramOnTheProductsVersion()
+    public void SavesTheModelExportOrElseTheConvertedCadFileWithThePartProgramOnTheProductsVersion()
     {
         string session;
         using (Pick("Bracket"))
@@ -145,7 +145,7 @@ public class WrapperTests : SampleServer
     }
 
     [Fact]
-    public void J12_WorkflowsForProductRevisions()
+    public void WorkflowsForProductRevisions()
     {
         DoWorkEventArgs work = new DoWorkEventArgs(null);
         Wrapper.WorkflowTask(null, work);
