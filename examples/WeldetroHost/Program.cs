@@ -12,7 +12,6 @@ using SPF.Client.Administration;
 using SPF.Client.Schema;
 using SPF.Client.Schema.Collection;
 using SPF.Client.Schema.Interface;
-using SPF.Client.Schema.Model;
 
 static class Program
 {
@@ -270,7 +269,7 @@ static class Program
             ISPFFile file = (ISPFFile)created.File.Interfaces["ISPFFile"];
             file.UploadToLocalFileService(utils.mobjVault);
             utils.mobjPartsContainer.Add(created.File);
-            utils.mobjPartsContainer.Add(((InterfaceBase)created.RelFileFileType).IObject);
+            utils.mobjPartsContainer.Add(created.RelFileFileType.IObject);
             utils.mobjPartsContainer.Add(Utilities.CreateRel(session, "SPFFileComposition", created.File, part.Version).IObject);
             utils.mobjPartsContainer.Add(Utilities.CreateRel(session, "SPFFileVault", created.File, utils.mobjVault).IObject);
             Console.WriteLine("file {0}: type {1}", file.SPFLocalFileName, utils.GetFileTypeFromExtension(session, Path.GetExtension(path).TrimStart('.').ToUpper()).IObject.Name);
